@@ -1,0 +1,8 @@
+using Microsoft.Xrm.Sdk;
+
+namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
+{
+    public partial class AssociateTopicOperation : IPlugin
+    {
+    }
+}

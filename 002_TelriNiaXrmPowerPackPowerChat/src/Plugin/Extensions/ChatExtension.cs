@@ -1,3 +1,4 @@
+using AssemblyMetadata;
 using TelriNia.Xrm.Common;
 using TelriNia.Xrm.PowerPack.PowerChat.Models;
 using TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions.Properties;
@@ -173,9 +174,9 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 {
                     string apiSecret;
 
-                    if (Utility.RetrieveSecureConfig(service, out _cloudUrl, out apiSecret, out _errorMessage))
+                    if (CrmConfiguration.TryGetServiceConfiguration(service, out _cloudUrl, out apiSecret, out _errorMessage))
                     {
-                        proxyFactory = Utility.CreateServiceProxy(_cloudUrl);
+                        proxyFactory = CrmConfiguration.CreateStagingChannelFactory(_cloudUrl);
                         proxy = proxyFactory.CreateChannel();
                         var opId = Authentication.CreateOperation(apiSecret, pContext.OrganizationId, pContext.OrganizationName, Resources.ResourceId);
                         var cIdResult = proxy.RetrieveClientId(opId);
@@ -249,7 +250,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             int fromIndex = prefix.Length;
             if (strParams.Length > fromIndex)
             {
-                var chatRequest = Utility.JSONDeserialize<ChatRequest>(strParams.Substring(fromIndex));
+                var chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex));
 
                 if(chatRequest.ContactId.HasValue)
                     _regarding = RetrieveRecordRequest(Resources.RetrieveTopics_ContactEntityLogicalName, Resources.RetrieveTopics_ContactNameField, Resources.RetrieveTopics_FullNameAttribute, chatRequest.ContactId.Value, service);
@@ -285,7 +286,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             int fromIndex = prefix.Length;
             if (strParams.Length > fromIndex)
             {
-                var chatRequest = Utility.JSONDeserialize<ChatRequest>(strParams.Substring(fromIndex));
+                var chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex));
 
                 if (!chatRequest.ActivityId.HasValue)
                 {
@@ -358,7 +359,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             string entityInfoAttributes = "";
             if (strParams.Length > fromIndex)
             {
-                var chatRequest = Utility.JSONDeserialize<ChatRequest>(strParams.Substring(fromIndex));
+                var chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex));
 
                 if(!chatRequest.ActivityId.HasValue)
                 {
@@ -532,7 +533,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             int fromIndex = prefix.Length;
             if (strParams.Length > fromIndex)
             {
-                var chatRequest = Utility.JSONDeserialize<ChatRequest>(strParams.Substring(fromIndex));
+                var chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex));
 
                 if (string.IsNullOrWhiteSpace(chatRequest.WebId))
                 {
@@ -641,7 +642,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             int fromIndex = prefix.Length;
             if (strParams.Length > fromIndex)
             {
-                var chatRequest = Utility.JSONDeserialize<ChatRequest>(strParams.Substring(fromIndex));
+                var chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex));
 
                 if (!chatRequest.ActivityId.HasValue)
                 {
@@ -671,7 +672,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             int fromIndex = prefix.Length;
             if (strParams.Length > fromIndex)
             {
-                var chatRequest = Utility.JSONDeserialize<ChatRequest>(strParams.Substring(fromIndex));
+                var chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex));
 
                 if (!chatRequest.ActivityId.HasValue)
                 {
@@ -699,7 +700,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             if (strParams.Length > fromIndex)
             {
                 var addLeadRequest = new {
-                    chatRequest = Utility.JSONDeserialize<ChatRequest>(strParams.Substring(fromIndex))
+                    chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex))
                 };
 
                 if (!addLeadRequest.chatRequest.ActivityId.HasValue)

@@ -9,7 +9,7 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata.Query;
 using Microsoft.Xrm.Sdk.Query;
 using TelriNia.Xrm.Common;
-using TelriNia.Xrm.PowerPack.PowerChat.Helper;
+using AssemblyMetadata;
 using TelriNia.Xrm.PowerPack.PowerChat.Models;
 using TelriNia.Xrm.PowerPack.PowerChat.Security;
 using TelriNia.Xrm.PowerPack.PowerChat.Services;
@@ -179,7 +179,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             {
                 if (strParams.Length > length)
                 {
-                    var configRequest = Utility.DeserializeFromString<ConfigRequest>(strParams.Substring(length));
+                    var configRequest = CrmConfiguration.DeserializeFromJson<ConfigRequest>(strParams.Substring(length));
 
                     if (string.IsNullOrWhiteSpace(configRequest.CloudUrl))
                     {
@@ -199,7 +199,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
                     var context = pvdr.GetService(typeof(IPluginExecutionContext)) as IPluginExecutionContext;
 
-                    stagingFactory = Utility.GetStagingFactory(configRequest.CloudUrl);
+                    stagingFactory = CrmConfiguration.CreateStagingChannelFactory(configRequest.CloudUrl);
                     stagingService = stagingFactory.CreateChannel();
 
                     var ident = new OperationId()
@@ -239,7 +239,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                             Entity entity_goLive = null;
 
 
-                            var entities = Utility.GetConfigData(svc, new[] { "Description", "Browser", "Go Live" });
+                            var entities = CrmConfiguration.RetrieveConfigurationEntities(svc, new[] { "Description", "Browser", "Go Live" });
                             foreach (var configEntity in entities)
                             {
                                 var strName = configEntity.GetAttributeValue<string>("new_name");
@@ -292,7 +292,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
             if (strParams.Length > length)
             {
-                var configRequest = Utility.DeserializeFromString<ConfigRequest>(strParams.Substring(length));
+                var configRequest = CrmConfiguration.DeserializeFromJson<ConfigRequest>(strParams.Substring(length));
                 if (configRequest.BoxId == null) throw new ArgumentNullException("BoxId");
                 var chatbox = svc.Retrieve("new_chatbox", configRequest.BoxId.Value,
                     new ColumnSet(new[] { "new_boxdata" }));
@@ -332,15 +332,15 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             {
                 if (strParams.Length > length)
                 {
-                    var configRequest = Utility.DeserializeFromString<ConfigRequest>(strParams.Substring(length));
+                    var configRequest = CrmConfiguration.DeserializeFromJson<ConfigRequest>(strParams.Substring(length));
                     if (configRequest.BoxId == null) throw new ArgumentNullException("BoxId");
                     var context = pvdr.GetService(typeof(IPluginExecutionContext)) as IPluginExecutionContext;
 
                     string wUrl;
                     string secretWord;
-                    if (Utility.GetWUrlAndSecretWord(svc, out wUrl, out secretWord, out _ErrorMessage))
+                    if (CrmConfiguration.TryGetServiceConfiguration(svc, out wUrl, out secretWord, out _ErrorMessage))
                     {
-                        stagingFactory = Utility.GetStagingFactory(wUrl);
+                        stagingFactory = CrmConfiguration.CreateStagingChannelFactory(wUrl);
                         stagingService = stagingFactory.CreateChannel();
 
                         var identity = Authentication.CreateOperation(secretWord, context.OrganizationId, context.OrganizationName, "OperationName");

@@ -293,15 +293,17 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
         #region Deserialization
 
         /// <summary>
-        /// Treats the Query input as FetchXML text. The cheap substring checks skip parsing when
-        /// the value field name or the word "attribute" is absent from the text.
+        /// Reads the FetchXML text of a FetchExpression Query input; any other kind of query is
+        /// taken as its string form. The cheap substring checks skip parsing when the value field
+        /// name or the word "attribute" is absent from the text.
         /// </summary>
         private DataCollection<ConditionExpression> DeserializeRetrieveRequest(IExecutionContext serviceContext)
         {
             DataCollection<ConditionExpression> conditionExpressionCollection = null;
             if (serviceContext.InputParameters.Contains("Query"))
             {
-                FetchExpression queryExpression = new FetchExpression(Convert.ToString(serviceContext.InputParameters["Query"]));
+                object query = serviceContext.InputParameters["Query"];
+                FetchExpression queryExpression = new FetchExpression(query is FetchExpression fetch ? fetch.Query : Convert.ToString(query));
                 if (queryExpression != null)
                 {
                     if (queryExpression.Query.Contains(m_strValueFieldName))

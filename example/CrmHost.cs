@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Abstractions.Enums;
+using FakeXrmEasy.Middleware;
+using FakeXrmEasy.Middleware.Crud;
+using FakeXrmEasy.Middleware.Messages;
+using FakeXrmEasy.Plugins;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
+using PowerChat.Stubs.Crm;
+using TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins;
+using TelriNia.Xrm.PowerPack.PowerWebForm.Extensions;
+
+namespace PowerChat.Example
+{
+    /// <summary>
+    /// Stands in for CRM, the host that loads the plug-in assembly: an in-memory organization
+    /// (FakeXrmEasy) with one calling user, the plug-in steps registered as an administrator
+    /// would register them, and a post-operation pipeline that runs them with the organization's
+    /// id and name, their images and, for RetrieveMultiple, the BusinessEntityCollection.
+    /// </summary>
+    public class CrmHost
+    {
+        public const string ExtensionEntityName = "pochat_extension";
+        public const string ExtensionNameField = "pochat_name";
+        public const string ExtensionValueField = "pochat_value";
+        public const string TopicAgentRelationship = "pochat_topic_chat_agent";
+
+        /// <summary>The unsecure configuration of the POExtensionAction step.</summary>
+        public static readonly string ExtensionConfiguration = new XElement("config",
+            new XElement("EntityName", ExtensionEntityName),
+            new XElement("EntityIdFieldName", ExtensionEntityName + "id"),
+            new XElement("NameFieldName", ExtensionNameField),
+            new XElement("ValueFieldName", ExtensionValueField),
+            new XElement("extensions", new[] { "ChatExtension", "ConfigExtension", "TopicExtension" }.Select(name =>
+                new XElement("extension", new XElement("name", name),
+                    new XElement("type", $"TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions.{name}, TelriNia.Xrm.PowerPack.PowerChat"))))).ToString();
+
+        class Step
+        {
+            public string Message, Entity;
+            public IPlugin Plugin;
+            public string[] PreImages = new string[0], PostImages = new string[0];
+        }
+
+        readonly List<Step> _steps = new List<Step>();
+
+        public IXrmFakedContext Context { get; }
+        /// <summary>The plug-ins' trace log.</summary>
+        public TraceLog Tracing { get; } = new TraceLog();
+        public IOrganizationService Service { get; }
+        public Guid OrganizationId { get; }
+        public string OrganizationName { get; }
+        public Guid UserId { get; }
+
+        public CrmHost(Guid? organizationId = null, string organizationName = "PowerChatDemo", Guid? userId = null, string extensionConfiguration = null)
+        {
+            OrganizationId = organizationId ?? Guid.NewGuid();
+            OrganizationName = organizationName;
+            UserId = userId ?? Guid.NewGuid();
+            Context = MiddlewareBuilder.New()
+                .AddCrud()
+                .AddFakeMessageExecutors()
+                .AddFakeMessageExecutor<ExecuteMultipleRequest>(new ExecuteMultipleExecutor())
+                .AddFakeMessageExecutor<RetrieveMetadataChangesRequest>(new RetrieveMetadataChangesExecutor())
+                .Use(next => (context, request) => RunPipeline(request, () => next(context, request)))
+                .UseCrud()
+                .UseMessages()
+                .SetLicense(FakeXrmEasyLicense.RPL_1_5)
+                .Build();
+            Context.CallerProperties.CallerId = new EntityReference("systemuser", UserId);
+            Context.Initialize(new Entity("systemuser", UserId) { ["fullname"] = "Demo User" });
+            Context.AddRelationship(TopicAgentRelationship, new XrmFakedRelationship
+            {
+                IntersectEntity = TopicAgentRelationship,
+                Entity1LogicalName = "pochat_topic", Entity1Attribute = "pochat_topicid",
+                Entity2LogicalName = "chat_agent", Entity2Attribute = "chat_agentid"
+            });
+            Service = Context.GetOrganizationService();
+            Context.PluginContextProperties = new XrmFakedPluginContextProperties(Context, Service, Tracing);
+
+            Register("Create", "chat_agent", new AgentOperation());
+            Register("Update", "chat_agent", new AgentOperation(), new[] { "PreImage" }, new[] { "PostImage" });
+            Register("Delete", "chat_agent", new AgentOperation());
+            Register("Create", "chat_chatbox", new BoxOperation());
+            Register("Update", "chat_chatbox", new BoxOperation(), new[] { "PreImage" });
+            Register("Delete", "chat_chatbox", new BoxOperation());
+            Register("Create", "pochat_topic", new TopicOperation());
+            Register("Update", "pochat_topic", new TopicOperation(), new[] { "postImage" });
+            Register("Delete", "pochat_topic", new TopicOperation());
+            Register("Associate", null, new AssociateTopicOperation());
+            Register("Disassociate", null, new DisassociateTopicOperation());
+            Register("RetrieveMultiple", ExtensionEntityName, new POExtensionAction(extensionConfiguration ?? ExtensionConfiguration));
+        }
+
+        void Register(string message, string entity, IPlugin plugin, string[] preImages = null, string[] postImages = null)
+        {
+            _steps.Add(new Step { Message = message, Entity = entity, Plugin = plugin, PreImages = preImages ?? new string[0], PostImages = postImages ?? new string[0] });
+        }
+
+        /// <summary>
+        /// Runs the core operation, then the post-operation (stage 40) steps registered for its
+        /// message and table. A step's exception reaches the caller as CRM would report it.
+        /// </summary>
+        OrganizationResponse RunPipeline(OrganizationRequest request, Func<OrganizationResponse> core)
+        {
+            var target = request.Parameters.Contains("Target") ? request.Parameters["Target"] : null;
+            var reference = target is Entity entity ? entity.ToEntityReference() : target as EntityReference;
+            string table = reference?.LogicalName ?? QueryEntityName(request);
+            var steps = _steps.Where(s => s.Message == request.RequestName && (s.Entity == null || s.Entity == table)).ToList();
+            if (steps.Count == 0)
+            {
+                return core();
+            }
+
+            Entity preImage = steps.Any(s => s.PreImages.Length > 0) ? Snapshot(reference) : null;
+            var response = core();
+            if (request is CreateRequest create)
+            {
+                create.Target.Id = (Guid)response["id"];
+                reference = create.Target.ToEntityReference();
+            }
+            Entity postImage = steps.Any(s => s.PostImages.Length > 0) ? Snapshot(reference) : null;
+
+            foreach (var step in steps)
+            {
+                var pluginContext = Context.GetDefaultPluginContext();
+                pluginContext.MessageName = request.RequestName;
+                pluginContext.Stage = 40;
+                pluginContext.Mode = 0;
+                pluginContext.PrimaryEntityName = table;
+                pluginContext.PrimaryEntityId = reference?.Id ?? Guid.Empty;
+                pluginContext.OrganizationId = OrganizationId;
+                pluginContext.OrganizationName = OrganizationName;
+                pluginContext.InputParameters.AddRange(request.Parameters);
+                pluginContext.OutputParameters.AddRange(response.Results);
+                if (response is RetrieveMultipleResponse retrieved)
+                {
+                    pluginContext.OutputParameters["BusinessEntityCollection"] = retrieved.EntityCollection;
+                }
+                foreach (var name in step.PreImages) { pluginContext.PreEntityImages[name] = preImage; }
+                foreach (var name in step.PostImages) { pluginContext.PostEntityImages[name] = postImage; }
+
+                Context.ExecutePluginWith(pluginContext, step.Plugin);
+
+                if (response is RetrieveMultipleResponse)
+                {
+                    response.Results["EntityCollection"] = pluginContext.OutputParameters["BusinessEntityCollection"];
+                }
+            }
+            return response;
+        }
+
+        Entity Snapshot(EntityReference reference)
+        {
+            return reference != null && Context.ContainsEntity(reference.LogicalName, reference.Id)
+                ? Service.Retrieve(reference.LogicalName, reference.Id, new ColumnSet(true))
+                : null;
+        }
+
+        static string QueryEntityName(OrganizationRequest request)
+        {
+            switch (request.Parameters.Contains("Query") ? request.Parameters["Query"] : null)
+            {
+                case QueryExpression query: return query.EntityName;
+                case FetchExpression fetch: return XElement.Parse(fetch.Query).Element("entity")?.Attribute("name")?.Value;
+                default: return null;
+            }
+        }
+    }
+
+    /// <summary>Keeps the plug-ins' trace lines, as CRM's plug-in trace log does.</summary>
+    public class TraceLog : IXrmFakedTracingService
+    {
+        readonly StringBuilder _trace = new StringBuilder();
+
+        public void Trace(string format, params object[] args)
+        {
+            _trace.AppendLine(args == null || args.Length == 0 ? format : string.Format(format, args));
+        }
+
+        public string DumpTrace() => _trace.ToString();
+    }
+}

@@ -81,6 +81,13 @@ namespace PowerChat.Example
                 Entity1LogicalName = "pochat_topic", Entity1Attribute = "pochat_topicid",
                 Entity2LogicalName = "chat_agent", Entity2Attribute = "chat_agentid"
             });
+            // TopicExtension links its topics (new_such) to a chat through new_such_<table>.
+            Context.AddRelationship("new_such_pchat_chat", new XrmFakedRelationship
+            {
+                IntersectEntity = "new_such_pchat_chat",
+                Entity1LogicalName = "new_such", Entity1Attribute = "new_suchid",
+                Entity2LogicalName = "pchat_chat", Entity2Attribute = "pchat_chatid"
+            });
             Service = Context.GetOrganizationService();
             Context.PluginContextProperties = new XrmFakedPluginContextProperties(Context, Service, Tracing);
 
@@ -129,14 +136,9 @@ namespace PowerChat.Example
 
             foreach (var step in steps)
             {
-                var pluginContext = Context.GetDefaultPluginContext();
-                pluginContext.MessageName = request.RequestName;
-                pluginContext.Stage = 40;
-                pluginContext.Mode = 0;
+                var pluginContext = PluginContext(request.RequestName);
                 pluginContext.PrimaryEntityName = table;
                 pluginContext.PrimaryEntityId = reference?.Id ?? Guid.Empty;
-                pluginContext.OrganizationId = OrganizationId;
-                pluginContext.OrganizationName = OrganizationName;
                 pluginContext.InputParameters.AddRange(request.Parameters);
                 pluginContext.OutputParameters.AddRange(response.Results);
                 if (response is RetrieveMultipleResponse retrieved)
@@ -154,6 +156,18 @@ namespace PowerChat.Example
                 }
             }
             return response;
+        }
+
+        /// <summary>A post-operation context of this organization and its calling user.</summary>
+        public XrmFakedPluginExecutionContext PluginContext(string messageName)
+        {
+            var pluginContext = Context.GetDefaultPluginContext();
+            pluginContext.MessageName = messageName;
+            pluginContext.Stage = 40;
+            pluginContext.Mode = 0;
+            pluginContext.OrganizationId = OrganizationId;
+            pluginContext.OrganizationName = OrganizationName;
+            return pluginContext;
         }
 
         Entity Snapshot(EntityReference reference)

@@ -239,26 +239,26 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                             Entity entity_goLive = null;
 
 
-                            var entities = CrmConfiguration.RetrieveConfigurationEntities(svc, new[] { "Description", "Browser", "Go Live" });
+                            var entities = CrmConfiguration.RetrieveConfigurationEntities(svc, new[] { CrmConfiguration.CloudUrlName, "Browser", CrmConfiguration.SecretWordName });
                             foreach (var configEntity in entities)
                             {
-                                var strName = configEntity.GetAttributeValue<string>("new_name");
+                                var strName = configEntity.GetAttributeValue<string>(CrmConfiguration.NameAttribute);
                                 switch (strName)
                                 {
-                                    case "Description":
+                                    case CrmConfiguration.CloudUrlName:
                                         entity_desc = configEntity;
                                         break;
                                     case "Browser":
                                         entity_addressUrl = configEntity;
                                         break;
-                                    case "Go Live":
+                                    case CrmConfiguration.SecretWordName:
                                         entity_goLive = configEntity;
                                         break;
                                 }
                             }
 
-                            SaveConfigData(entity_desc, "Description", configRequest.CloudUrl, svc);
-                            SaveConfigData(entity_goLive, "Go Live", configRequest.SecretWord, svc);
+                            SaveConfigData(entity_desc, CrmConfiguration.CloudUrlName, configRequest.CloudUrl, svc);
+                            SaveConfigData(entity_goLive, CrmConfiguration.SecretWordName, configRequest.SecretWord, svc);
                             SaveConfigData(entity_addressUrl, "Browser", boxId, svc);
 
                             //Done successfully
@@ -386,13 +386,13 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
         private void SaveConfigData(Entity configName, string configKey, string configValue, IOrganizationService svc)
         {
 
-            string nameField = "new_name";
-            string valueField = "new_value";
+            string nameField = CrmConfiguration.NameAttribute;
+            string valueField = CrmConfiguration.ValueAttribute;
 
 
             if (configName == null)
             {
-                var configEntity = new Entity { LogicalName = "new_extensionconfiguration" };
+                var configEntity = new Entity { LogicalName = CrmConfiguration.ConfigurationEntityName };
                 // Name, Value
                 configEntity.Attributes.Add(new KeyValuePair<string, object>(nameField, configKey));
                 configEntity.Attributes.Add(new KeyValuePair<string, object>(valueField, configValue));
@@ -401,7 +401,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             }
             if (configName.GetAttributeValue<string>(valueField) != configValue)
             {
-                var configEntity = new Entity { Id = configName.Id, LogicalName = "new_extensionconfiguration" };
+                var configEntity = new Entity { Id = configName.Id, LogicalName = CrmConfiguration.ConfigurationEntityName };
                 configEntity.Attributes.Add(new KeyValuePair<string, object>(valueField, configValue));
                 svc.Update(configEntity);
             }
@@ -410,8 +410,8 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
         //Return Lead and Contact Attributes
         public void ReturnLeadContactAttributes(IOrganizationService adminService)
         {
-            string leadType = "Lead";
-            string contactType = "Contact";
+            string leadType = "lead";
+            string contactType = "contact";
 
             var metadataEntity = new MetadataFilterExpression(LogicalOperator.And);
             metadataEntity.Conditions.Add(new MetadataConditionExpression("LogicalName",

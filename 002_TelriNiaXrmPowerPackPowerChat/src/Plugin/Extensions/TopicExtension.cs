@@ -304,7 +304,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
             if (results.Entities.Count > 0)
             {
-                id = (Guid)results.Entities[0].GetAttributeValue<Guid>("new_such_" + entityRef.LogicalName + "id");
+                id = results.Entities[0].Id;
             }
 
             return id;

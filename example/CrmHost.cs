@@ -116,6 +116,10 @@ namespace PowerChat.Example
         /// </summary>
         OrganizationResponse RunPipeline(OrganizationRequest request, Func<OrganizationResponse> core)
         {
+            if (request.Parameters.Contains("Query") && request.Parameters["Query"] is QueryExpression expression)
+            {
+                ReadIdTextAsIds(expression.EntityName + "id", expression.Criteria);
+            }
             var target = request.Parameters.Contains("Target") ? request.Parameters["Target"] : null;
             var reference = target is Entity entity ? entity.ToEntityReference() : target as EntityReference;
             string table = reference?.LogicalName ?? QueryEntityName(request);
@@ -168,6 +172,22 @@ namespace PowerChat.Example
             pluginContext.OrganizationId = OrganizationId;
             pluginContext.OrganizationName = OrganizationName;
             return pluginContext;
+        }
+
+        /// <summary>
+        /// CRM reads the text values of a condition on a table's id column as ids; the in-memory
+        /// store compares them as they come.
+        /// </summary>
+        static void ReadIdTextAsIds(string idColumn, FilterExpression filter)
+        {
+            foreach (var condition in filter.Conditions.Where(c => c.AttributeName == idColumn))
+            {
+                for (int i = 0; i < condition.Values.Count; i++)
+                {
+                    if (condition.Values[i] is string text && Guid.TryParse(text, out var id)) { condition.Values[i] = id; }
+                }
+            }
+            foreach (var child in filter.Filters) { ReadIdTextAsIds(idColumn, child); }
         }
 
         Entity Snapshot(EntityReference reference)

@@ -269,7 +269,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                     annotation[Resources.Attribute_RegardingObjectIdLogicalName] = _regarding;
                 }
 
-                annotation[Resources.Activity_Subject] = chatRequest.Topics;
+                annotation[Resources.Activity_Topics] = chatRequest.Topics;
 
                 _recordId = new Guid?(service.Create(annotation));
                 _recordId2 = new Guid?(CreateAnnotation(_recordId.Value, Resources.Activity_LinkType, service));
@@ -748,7 +748,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                         relatedSet = new EntityCollection();
                     }
 
-                    if (relatedSet.Entities.Count == 0 || relatedSet.Entities.FirstOrDefault(t => t.Id == addLeadRequest.chatRequest.UserId.Value) == null)
+                    if (relatedSet.Entities.Count == 0 || relatedSet.Entities.FirstOrDefault(t => t.GetAttributeValue<EntityReference>(Resources.Attribute_UserLogicalName)?.Id == addLeadRequest.chatRequest.UserId.Value) == null)
                     {
                         relatedSet.Entities.Add(topicEntity);
 
@@ -914,7 +914,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
             return collection.Entities.Select(entity => new Topic{
                 Id = entity.Id,
-                Name = entity.GetAttributeValue<string>(Resources.Attribute_FullNameLogicalName)
+                Name = entity.GetAttributeValue<string>(Resources.Topic_NameAttribute)
             });
         }
 

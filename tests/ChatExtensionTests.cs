@@ -14,12 +14,8 @@ namespace PowerChat.Tests
     /// <summary>ChatExtension's ten commands, called behind the licence check.</summary>
     public class ChatExtensionTests
     {
-        static JsonElement Run(CrmHost host, string handler, string prefix, string parameters, out Exception error)
-        {
-            var (json, thrown) = ExtensionCall.Run(host, new ChatExtension(), handler, prefix, parameters);
-            error = thrown;
-            return JsonDocument.Parse(json).RootElement;
-        }
+        static JsonElement Run(CrmHost host, string handler, string command, string parameters, out Exception error) =>
+            ExtensionCall.Run(host, new ChatExtension(), handler, command, parameters, out error);
 
         static JsonElement Run(CrmHost host, string handler, string prefix, string parameters)
         {
@@ -35,7 +31,7 @@ namespace PowerChat.Tests
         public void AgentRequestReturnsTheAgentClientIdSignatureAndTopics()
         {
             var host = new CrmHost();
-            ExtensionCall.Run(host, new ConfigExtension(), "SaveOrg", "SAVEORG", $"{{\"CloudUrl\":\"{Staging.Url}\",\"SecretWord\":\"agent word\"}}");
+            ExtensionCall.Run(host, new ConfigExtension(), "SaveOrg", "SAVEORG", $"{{\"CloudUrl\":\"{Staging.Url}\",\"SecretWord\":\"agent word\"}}", out _);
             var noAgent = Run(host, "InitializeChat", "pchatagentrequest:", "", out _);
             Assert.Equal("No agent record was found for the current user.", noAgent.GetProperty("ErrorMessage").GetString());
 

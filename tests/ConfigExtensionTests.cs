@@ -14,12 +14,8 @@ namespace PowerChat.Tests
     /// <summary>ConfigExtension's commands, called behind the licence check.</summary>
     public class ConfigExtensionTests
     {
-        static JsonElement Run(CrmHost host, string handler, string command, string parameters, out Exception error)
-        {
-            var (json, thrown) = ExtensionCall.Run(host, new ConfigExtension(), handler, command, parameters);
-            error = thrown;
-            return JsonDocument.Parse(json).RootElement;
-        }
+        static JsonElement Run(CrmHost host, string handler, string command, string parameters, out Exception error) =>
+            ExtensionCall.Run(host, new ConfigExtension(), handler, command, parameters, out error);
 
         static JsonElement SaveOrg(CrmHost host, string secretWord, out Exception error) =>
             Run(host, "SaveOrg", "SAVEORG", $"{{\"CloudUrl\":\"{Staging.Url}\",\"SecretWord\":\"{secretWord}\"}}", out error);

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Text.Json;
 using Microsoft.Xrm.Sdk;
 using PowerChat.Example;
 using TelriNia.Xrm.Common;
@@ -12,20 +13,22 @@ namespace PowerChat.Tests
     /// </summary>
     public static class ExtensionCall
     {
-        public static (string Json, Exception Error) Run(CrmHost host, POExtension extension, string handler, string command, string parameters)
+        /// <summary>The extension's JSON answer after the handler ran; error is what the handler threw.</summary>
+        public static JsonElement Run(CrmHost host, POExtension extension, string handler, string command, string parameters, out Exception error)
         {
             var provider = host.Context.PluginContextProperties.GetServiceProvider(host.PluginContext("RetrieveMultiple"));
             var method = extension.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
             var arguments = new object[] { command + parameters, command, provider, host.Service, provider.GetService(typeof(ITracingService)) };
+            error = null;
             try
             {
                 method.Invoke(extension, arguments[..method.GetParameters().Length]);
-                return (extension.ToJSONString(), null);
             }
             catch (TargetInvocationException e)
             {
-                return (extension.ToJSONString(), e.InnerException);
+                error = e.InnerException;
             }
+            return JsonDocument.Parse(extension.ToJSONString()).RootElement;
         }
     }
 }

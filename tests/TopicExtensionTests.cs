@@ -11,12 +11,8 @@ namespace PowerChat.Tests
     /// <summary>TopicExtension's commands on a chat activity, called behind the licence check.</summary>
     public class TopicExtensionTests
     {
-        static JsonElement Run(CrmHost host, string handler, string command, string parameters, out Exception error)
-        {
-            var (json, thrown) = ExtensionCall.Run(host, new TopicExtension(), handler, command, parameters);
-            error = thrown;
-            return JsonDocument.Parse(json).RootElement;
-        }
+        static JsonElement Run(CrmHost host, string handler, string command, string parameters, out Exception error) =>
+            ExtensionCall.Run(host, new TopicExtension(), handler, command, parameters, out error);
 
         static string Request(string name, Guid chat, Guid? topicId = null) =>
             $"{{\"TopicToLink\":{{\"Id\":{(topicId == null ? "null" : $"\"{topicId}\"")},\"Name\":\"{name}\",\"Color\":\"red\"}},\"EntityToLink\":{{\"Id\":\"{chat}\",\"LogicalName\":\"pchat_chat\"}}}}";

@@ -1,7 +1,6 @@
+using AssemblyMetadata;
 using System;
-using System.IO;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 using Microsoft.Xrm.Sdk;
 
 namespace TelriNia.Xrm.Common
@@ -17,15 +16,7 @@ namespace TelriNia.Xrm.Common
 
         public string ToJSONString()
         {
-            using (var ms = new MemoryStream())
-            {
-                new DataContractJsonSerializer(GetType()).WriteObject(ms, this);
-                ms.Position = 0;
-                using (var reader = new StreamReader(ms))
-                {
-                    return reader.ReadToEnd();
-                }
-            }
+            return CrmConfiguration.SerializeToJson(this);
         }
 
         /// <summary>
@@ -33,22 +24,17 @@ namespace TelriNia.Xrm.Common
         /// </summary>
         public static string ReportError(string message)
         {
-            return new ErrorReport { ErrorMessage = message }.ToJSONString();
+            return CrmConfiguration.SerializeToJson(new ErrorReport { ErrorMessage = message });
         }
 
         [DataContract]
-        private sealed class ErrorReport : POExtension
+        private sealed class ErrorReport
         {
             [DataMember]
             public bool Success { get; set; }
 
             [DataMember]
             public string ErrorMessage { get; set; }
-
-            public override string Execute(string strParams, IServiceProvider pvdr, IOrganizationService svc)
-            {
-                return ToJSONString();
-            }
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
@@ -68,7 +69,7 @@ namespace PowerChat.Example
                 .AddFakeMessageExecutors()
                 .AddFakeMessageExecutor<ExecuteMultipleRequest>(new ExecuteMultipleExecutor())
                 .AddFakeMessageExecutor<RetrieveMetadataChangesRequest>(new RetrieveMetadataChangesExecutor())
-                .Use(next => (context, request) => RunPipeline(request, () => next(context, request)))
+                .Use(next => (context, request) => RunPipeline(request, inner => next(context, inner)))
                 .UseCrud()
                 .UseMessages()
                 .SetLicense(FakeXrmEasyLicense.RPL_1_5)
@@ -112,9 +113,10 @@ namespace PowerChat.Example
 
         /// <summary>
         /// Runs the core operation, then the post-operation (stage 40) steps registered for its
-        /// message and table. A step's exception reaches the caller as CRM would report it.
+        /// message and table. A step's exception reaches the caller as CRM would report it, after
+        /// the core operation is undone, as CRM rolls back the transaction the steps run in.
         /// </summary>
-        OrganizationResponse RunPipeline(OrganizationRequest request, Func<OrganizationResponse> core)
+        OrganizationResponse RunPipeline(OrganizationRequest request, Func<OrganizationRequest, OrganizationResponse> inner)
         {
             if (request.Parameters.Contains("Query") && request.Parameters["Query"] is QueryExpression expression)
             {
@@ -126,14 +128,15 @@ namespace PowerChat.Example
             var steps = _steps.Where(s => s.Message == request.RequestName && (s.Entity == null || s.Entity == table)).ToList();
             if (steps.Count == 0)
             {
-                return core();
+                return Describe(inner(request));
             }
 
-            Entity preImage = steps.Any(s => s.PreImages.Length > 0) ? Snapshot(reference) : null;
-            var response = core();
+            Entity preImage = Snapshot(reference);
+            var response = Describe(inner(request));
             if (request is CreateRequest create)
             {
                 create.Target.Id = (Guid)response["id"];
+                create.Target[table + "id"] = create.Target.Id;
                 reference = create.Target.ToEntityReference();
             }
             Entity postImage = steps.Any(s => s.PostImages.Length > 0) ? Snapshot(reference) : null;
@@ -152,11 +155,69 @@ namespace PowerChat.Example
                 foreach (var name in step.PreImages) { pluginContext.PreEntityImages[name] = preImage; }
                 foreach (var name in step.PostImages) { pluginContext.PostEntityImages[name] = postImage; }
 
-                Context.ExecutePluginWith(pluginContext, step.Plugin);
+                try
+                {
+                    Context.ExecutePluginWith(pluginContext, step.Plugin);
+                }
+                catch
+                {
+                    Undo(request, reference, preImage, inner);
+                    throw;
+                }
 
                 if (response is RetrieveMultipleResponse)
                 {
                     response.Results["EntityCollection"] = pluginContext.OutputParameters["BusinessEntityCollection"];
+                }
+            }
+            return response;
+        }
+
+        /// <summary>Reverses a core operation through the inner pipeline, so that no step runs for it.</summary>
+        static void Undo(OrganizationRequest request, EntityReference reference, Entity before, Func<OrganizationRequest, OrganizationResponse> inner)
+        {
+            switch (request)
+            {
+                case CreateRequest _:
+                    inner(new DeleteRequest { Target = reference });
+                    break;
+                case UpdateRequest update:
+                    var earlier = new Entity(reference.LogicalName, reference.Id);
+                    foreach (var name in update.Target.Attributes.Keys) { earlier[name] = before.Contains(name) ? before[name] : null; }
+                    inner(new UpdateRequest { Target = earlier });
+                    break;
+                case DeleteRequest _:
+                    inner(new CreateRequest { Target = before });
+                    break;
+                case AssociateRequest link:
+                    inner(new DisassociateRequest { Target = link.Target, Relationship = link.Relationship, RelatedEntities = link.RelatedEntities });
+                    break;
+                case DisassociateRequest unlink:
+                    inner(new AssociateRequest { Target = unlink.Target, Relationship = unlink.Relationship, RelatedEntities = unlink.RelatedEntities });
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// CRM returns a lookup to a user with the user's name, and a date-time with its display
+        /// text in FormattedValues.
+        /// </summary>
+        OrganizationResponse Describe(OrganizationResponse response)
+        {
+            var records = response is RetrieveMultipleResponse many ? many.EntityCollection.Entities.ToList()
+                : response is RetrieveResponse one ? new List<Entity> { one.Entity } : new List<Entity>();
+            foreach (var record in records)
+            {
+                foreach (var attribute in record.Attributes)
+                {
+                    if (attribute.Value is EntityReference user && user.LogicalName == "systemuser" && Context.ContainsEntity("systemuser", user.Id))
+                    {
+                        user.Name = Context.GetEntityById("systemuser", user.Id).GetAttributeValue<string>("fullname");
+                    }
+                    else if (attribute.Value is DateTime time)
+                    {
+                        record.FormattedValues[attribute.Key] = time.ToString("g", CultureInfo.InvariantCulture);
+                    }
                 }
             }
             return response;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -170,6 +171,9 @@ namespace PowerChat.Tests
             var history = Run(host, "RetrieveChatHistory", "retrievechathistoryrequest:", $"{{\"ActivityId\":\"{current}\",\"WebId\":\"web-5\"}}").GetProperty("ChatHistory");
             Assert.Equal(new[] { "day 6", "day 5", "day 4", "day 3", "day 2" }, history.GetProperty("Activities").EnumerateArray().Select(a => a.GetProperty("Description").GetString()));
             Assert.Equal(7, history.GetProperty("TotalCount").GetInt32());
+            var latest = history.GetProperty("Activities")[0];
+            Assert.Equal("Demo User", latest.GetProperty("CreatedBy").GetString());
+            Assert.Equal(start.AddDays(6).ToString("g", CultureInfo.InvariantCulture), latest.GetProperty("CreatedOnText").GetString());
         }
 
         [Fact]

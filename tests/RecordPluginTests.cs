@@ -2,6 +2,7 @@ using System;
 using FakeXrmEasy.Plugins;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
+using Microsoft.Xrm.Sdk.Query;
 using PowerChat.Example;
 using TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins;
 using Xunit;
@@ -23,6 +24,7 @@ namespace PowerChat.Tests
                 ["user"] = new EntityReference("systemuser", host.UserId)
             });
             Assert.Contains("\"Name\":\"Ann\"", Stored(host, id));
+            Assert.Contains($"\"Id\":\"{id}\"", Stored(host, id));
 
             host.Service.Update(new Entity("chat_agent", id) { ["chat_mainphone"] = "555-0100" });
             var json = Stored(host, id);
@@ -53,6 +55,7 @@ namespace PowerChat.Tests
             var host = Staging.NewHost();
             var id = host.Service.Create(new Entity("pochat_topic") { ["pochat_name"] = "Billing", ["pochat_color"] = "red" });
             Assert.Contains("\"Name\":\"Billing\"", Stored(host, id));
+            Assert.Contains($"\"Id\":\"{id}\"", Stored(host, id));
             host.Service.Update(new Entity("pochat_topic", id) { ["pochat_color"] = "blue" });
             Assert.Contains("\"Color\":\"blue\"", Stored(host, id));
             Assert.Contains("\"Name\":\"Billing\"", Stored(host, id));
@@ -97,13 +100,20 @@ namespace PowerChat.Tests
             var unregistered = Staging.NewHost(registered: false);
             error = Assert.Throws<InvalidPluginExecutionException>(() => unregistered.Service.Create(new Entity("pochat_topic") { ["pochat_name"] = "X", ["pochat_color"] = "red" }));
             Assert.Equal("Unsuccessful call to service: Organization is not registered.", error.Message);
-            var topic = new Entity("pochat_topic", Guid.NewGuid());
+            // A refused change is rolled back.
+            Assert.Empty(unregistered.Context.CreateQuery("pochat_topic"));
+            var topic = new Entity("pochat_topic", Guid.NewGuid()) { ["pochat_name"] = "X", ["pochat_color"] = "red" };
             var agent = new Entity("chat_agent", Guid.NewGuid());
             unregistered.Context.AddEntity(topic);
             unregistered.Context.AddEntity(agent);
+            Assert.Throws<InvalidPluginExecutionException>(() => unregistered.Service.Update(new Entity("pochat_topic", topic.Id) { ["pochat_color"] = "blue" }));
+            Assert.Equal("red", unregistered.Service.Retrieve("pochat_topic", topic.Id, new ColumnSet(true))["pochat_color"]);
+            Assert.Throws<InvalidPluginExecutionException>(() => unregistered.Service.Delete("pochat_topic", topic.Id));
+            Assert.True(unregistered.Context.ContainsEntity("pochat_topic", topic.Id));
             error = Assert.Throws<InvalidPluginExecutionException>(() => unregistered.Service.Associate("pochat_topic", topic.Id, new Relationship(CrmHost.TopicAgentRelationship),
                 new EntityReferenceCollection { agent.ToEntityReference() }));
             Assert.Equal("Unsuccessful call to service: Organization is not registered.", error.Message);
+            Assert.Empty(unregistered.Context.CreateQuery(CrmHost.TopicAgentRelationship));
         }
     }
 }

@@ -60,7 +60,7 @@ namespace AssemblyMetadata
 				<entity name='{ConfigurationEntityName}'>
 					<attribute name='{ValueAttribute}' />
 					<filter type='and'>
-						<condition attribute='{NameAttribute}' operator='eq' value='{SecretWordName}' />
+						<condition attribute='{NameAttribute}' operator='eq' value='{CloudUrlName}' />
 					</filter>
 				</entity>
 			</fetch>";
@@ -73,7 +73,7 @@ namespace AssemblyMetadata
 					string serviceUri = results.Entities[0].GetAttributeValue<string>(ValueAttribute);
 					if (string.IsNullOrWhiteSpace(serviceUri))
 					{
-						throw new InvalidPluginExecutionException("Secret Word not found.");
+						throw new InvalidPluginExecutionException("Cloud Url not found.");
 					}
 					// Ensures a trailing slash so later path segments can be appended.
 					if (!serviceUri.EndsWith("/"))
@@ -132,8 +132,9 @@ namespace AssemblyMetadata
 			bool result = false;
 
 			var config = RetrieveConfigurationDictionary(service, CloudUrlName, SecretWordName);
-			// A setting that exists with a null value counts as present here.
-			if (!config.TryGetValue(CloudUrlName, out cloudUrl))
+			// A service Url that exists with a null value counts as missing; a null secret counts as
+			// present here.
+			if (!config.TryGetValue(CloudUrlName, out cloudUrl) || cloudUrl == null)
 			{
 				error = "Could not retrieve service Url.";
 			}

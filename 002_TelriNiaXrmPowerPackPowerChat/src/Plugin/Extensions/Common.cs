@@ -112,7 +112,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             bool result = false;
             liveChatEndpoint = secretWord = secretKey = null;
             var found = orgSvc.ChatConfigurationValueForName(CloudUrlKeyName, SecretWordKeyName);
-            if(!found.TryGetValue(CloudUrlKeyName, out liveChatEndpoint))
+            if(!found.TryGetValue(CloudUrlKeyName, out liveChatEndpoint) || liveChatEndpoint == null)
             {
                 secretKey = Resources.Common.Exception_UrlNotFound;
             } else if (!found.TryGetValue(SecretWordKeyName, out secretWord))

@@ -96,7 +96,7 @@ namespace PowerChat.Tests
             var log = $"{{\"ActivityId\":\"{chatId}\",\"ActualStartUtcIso\":\"2026-12-14T10:00:00.0000000Z\",\"ActualEndUtcIso\":\"2026-12-14T10:30:00.0000000Z\",\"Description\":\"Asked about an invoice\",\"VisitorInfo\":\"Firefox\",\"JsonData\":\"[1,2]\"";
             Run(host, "UpdateChatLog", "updatechatlogrequest:", log + $",\"AnnotationId\":\"{note.Id}\"}}");
             chat = Chat(host, chatId, "actualdurationminutes", "description", "cs_metadata");
-            Assert.Equal(30.0, chat["actualdurationminutes"]);
+            Assert.Equal(30, chat["actualdurationminutes"]);
             Assert.Equal("Asked about an invoice", chat["description"]);
             Assert.Equal("[1,2]", Encoding.UTF8.GetString(Convert.FromBase64String(host.Service.Retrieve("annotation", note.Id, new ColumnSet("documentbody")).GetAttributeValue<string>("documentbody"))));
 

@@ -323,7 +323,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 if(startTime != null && endTime != null)
                 {
                     TimeSpan duration = endTime.Value - startTime.Value;
-                    annotation["actualdurationminutes"] = duration.TotalMinutes;
+                    annotation["actualdurationminutes"] = (int)duration.TotalMinutes;
                 }
 
                 annotation[Resources.Attribute_DescriptionLogicalName] = chatRequest.Description;

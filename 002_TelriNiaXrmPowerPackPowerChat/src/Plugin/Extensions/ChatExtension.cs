@@ -203,13 +203,13 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (proxy != null)
                     ((IClientChannel)proxy).Abort();
                 if (proxyFactory != null)
                     proxyFactory.Abort();
-                throw new Exception(ex.ToString());
+                throw;
             }
             finally
             {
@@ -456,9 +456,17 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                         };
                         requestCollection.Requests.Add(updateActivityRequest);
                         var responseCollection = (ExecuteMultipleResponse)service.Execute(requestCollection);
+
+                        var response = responseCollection.Responses[0];
+                        if(response.Fault != null)
+                        {
+                            _success = false;
+                            _errorMessage = response.Fault.Message;
+                        }
                     }
                     catch(Exception ex)
                     {
+                        _success = false;
                         _errorMessage = ex.ToString();
                         tr.Trace(string.Format(Resources.CreateChatLogError_Trace, ex.ToString()));
                     }

@@ -272,12 +272,12 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
-                if (stagingService != null) ((IClientChannel)stagingService).Close();
-                if (stagingFactory != null) stagingFactory.Close();
-                throw new Exception(ex.ToString());
+                if (stagingService != null) ((IClientChannel)stagingService).Abort();
+                if (stagingFactory != null) stagingFactory.Abort();
+                throw;
             }
             finally
             {
@@ -368,12 +368,12 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 //Done with error
                 if (stagingService != null) ((IClientChannel)stagingService).Abort();
                 if (stagingFactory != null) stagingFactory.Abort();
-                throw new Exception(ex.ToString());
+                throw;
             }
             finally
             {

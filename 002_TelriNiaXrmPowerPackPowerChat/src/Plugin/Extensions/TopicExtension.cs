@@ -223,7 +223,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
             var json = strParams.Substring(paramLength);
             string search = DeserializeJson<string>(json);
-            var strippedSearch = StripUnallowedChars(search);
+            var strippedSearch = search == null ? null : StripUnallowedChars(search);
 
             if (strParams.Length > paramLength)
             {

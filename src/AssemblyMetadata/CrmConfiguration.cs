@@ -31,25 +31,24 @@ namespace AssemblyMetadata
 		/// Caches the first result for the life of the process; it is never refreshed, so changing
 		/// the stored value needs a restart.
 		/// </summary>
-		private static volatile string _secretWord;
+		private static volatile string _baseUrl;
 		private static object _lock = new object();
 
 		public static string GetBaseUrl(IOrganizationService service)
 		{
-			if (_secretWord == null)
+			if (_baseUrl == null)
 			{
 				lock (_lock)
 				{
 					// Checked again under the lock so concurrent callers run only one query.
-					if (_secretWord == null)
+					if (_baseUrl == null)
 					{
-						var config = RetrieveBaseUrl(service);
-						_secretWord = config;
+						_baseUrl = RetrieveBaseUrl(service);
 					}
 				}
 			}
 
-			return _secretWord;
+			return _baseUrl;
 		}
 
 		public static string RetrieveBaseUrl(IOrganizationService service)
@@ -209,8 +208,8 @@ namespace AssemblyMetadata
 			string result;
 			using (MemoryStream ms = new MemoryStream())
 			{
-				DataContractJsonSerializer newtonsoft = new DataContractJsonSerializer(obj.GetType());
-				newtonsoft.WriteObject(ms, obj);
+				DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType());
+				serializer.WriteObject(ms, obj);
 				ms.Position = 0;
 
 				using (StreamReader reader = new StreamReader(ms))

@@ -40,7 +40,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Security
                 if (long.TryParse(timestamp, out long longTimestamp))
                 {
                     var sigDate = DateTime.FromBinary(longTimestamp);
-                    // The parsed kind is replaced with UTF so it can be compared with UtcNow.
+                    // The parsed kind is replaced with UTC so it can be compared with UtcNow.
                     sigDate = DateTime.SpecifyKind(sigDate, DateTimeKind.Utc);
                     var expirationDate = sigDate.AddHours(24);
 
@@ -121,15 +121,15 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Security
             var orgIdBytes = operationId.OrgId.ToByteArray();
             // Organization name and operation are joined and lowercased before hashing, so a
             // change in case does not change the hash.
-            var operationUpperBytes = Encoding.UTF8.GetBytes((operationId.OrgName + operationId.Operation).ToLower());
+            var operationBytes = Encoding.UTF8.GetBytes((operationId.OrgName + operationId.Operation).ToLower());
             var timestampBytes = BitConverter.GetBytes(operationId.Timestamp.ToBinary());
-            byte[] bytesToSend = new byte[orgIdBytes.Length + operationUpperBytes.Length + timestampBytes.Length];
+            byte[] bytesToSend = new byte[orgIdBytes.Length + operationBytes.Length + timestampBytes.Length];
 
             // The byte order is timestamp, then the lowercased name and operation, then the
             // organization id.
             Buffer.BlockCopy(timestampBytes, 0, bytesToSend, 0, timestampBytes.Length);
-            Buffer.BlockCopy(operationUpperBytes, 0, bytesToSend, timestampBytes.Length, operationUpperBytes.Length);
-            Buffer.BlockCopy(orgIdBytes, 0, bytesToSend, timestampBytes.Length + operationUpperBytes.Length, orgIdBytes.Length);
+            Buffer.BlockCopy(operationBytes, 0, bytesToSend, timestampBytes.Length, operationBytes.Length);
+            Buffer.BlockCopy(orgIdBytes, 0, bytesToSend, timestampBytes.Length + operationBytes.Length, orgIdBytes.Length);
 
             return bytesToSend;
         }

@@ -102,13 +102,13 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
             {                
                 tracingService.Trace("AgentOperation starting.", new object[] { });
 
-                //Authenticate the caller and grab the authToken
-                string fileEndPoint;
-                string authToken;
+                //Read the service Url and the secret word
+                string cloudUrl;
+                string secretWord;
                 string message;
-                // Endpoint and token come from CRM settings; without them no call is attempted and
+                // Url and secret word come from CRM settings; without them no call is attempted and
                 // the user sees the reason in the message.
-                if (!CrmConfiguration.TryGetServiceConfiguration(organizationService, out fileEndPoint, out authToken, out message))
+                if (!CrmConfiguration.TryGetServiceConfiguration(organizationService, out cloudUrl, out secretWord, out message))
                 {
                     throw new InvalidPluginExecutionException("Could not call WCF service: " + message);
                 }
@@ -117,7 +117,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
                 // error below.
                 Result<string> returnValue = new Result<string>() { Success = false, Message = "" };
 
-                factory = CrmConfiguration.CreateStagingChannelFactory(fileEndPoint);
+                factory = CrmConfiguration.CreateStagingChannelFactory(cloudUrl);
                 channel = factory.CreateChannel();
 
                 if (pluginContext.MessageName == "Delete")
@@ -125,7 +125,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
                     tracingService.Trace("Agent Operation Delete: Initializing OperationId.", new object[] { });
                     // Delete is the only branch where target is null, so the record id comes from
                     // targetId.
-                    OperationId operationId = Authentication.CreateOperation(authToken, pluginContext.OrganizationId, pluginContext.OrganizationName, targetId.Id.ToString());
+                    OperationId operationId = Authentication.CreateOperation(secretWord, pluginContext.OrganizationId, pluginContext.OrganizationName, targetId.Id.ToString());
 
                     returnValue = channel.DeleteAgent(operationId, targetId.Id);
                 }
@@ -151,17 +151,17 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
 
                     // The agent is sent as a JSON string rather than as a typed object, so the
                     // service must read the same field names as Models.Agent.
-                    string assignments = CrmConfiguration.SerializeToJson<Models.Agent>(agent);
+                    string agentJson = CrmConfiguration.SerializeToJson<Models.Agent>(agent);
 
-                    if (string.IsNullOrWhiteSpace(assignments))
+                    if (string.IsNullOrWhiteSpace(agentJson))
                     {
                         throw new InvalidPluginExecutionException("Empty Serialization of assignments");
                     }
 
                     tracingService.Trace("Save Script tag: Initializing OperationId.", new object[] { });
-                    OperationId operationId = Authentication.CreateOperation(authToken, pluginContext.OrganizationId, pluginContext.OrganizationName, target.Id.ToString());
+                    OperationId operationId = Authentication.CreateOperation(secretWord, pluginContext.OrganizationId, pluginContext.OrganizationName, target.Id.ToString());
 
-                    returnValue = channel.SaveAgent(operationId, target.Id, assignments, pluginContext.UserId.ToString());
+                    returnValue = channel.SaveAgent(operationId, target.Id, agentJson, pluginContext.UserId.ToString());
                 }
 
                 // The service reports business failures in the result instead of throwing, so a

@@ -87,13 +87,13 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
             {                
                 tracingService.Trace("ChatBoxOperation starting.", new object[] { });
 
-                //Authenticate the caller and grab the authToken
-                string fileEndPoint;
-                string authToken;
+                //Read the service Url and the secret word
+                string cloudUrl;
+                string secretWord;
                 string message;
-                // Without a configured endpoint and token the plugin fails before any channel is
+                // Without a configured Url and secret word the plugin fails before any channel is
                 // opened.
-                if (!CrmConfiguration.TryGetServiceConfiguration(organizationService, out fileEndPoint, out authToken, out message))
+                if (!CrmConfiguration.TryGetServiceConfiguration(organizationService, out cloudUrl, out secretWord, out message))
                 {
                     throw new InvalidPluginExecutionException("Could not call WCF service: " + message);
                 }
@@ -101,14 +101,14 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
                 // Defaults to failure so an unassigned result is still reported.
                 Result<string> returnValue = new Result<string>() { Success = false, Message = "" };
 
-                factory = CrmConfiguration.CreateStagingChannelFactory(fileEndPoint);
+                factory = CrmConfiguration.CreateStagingChannelFactory(cloudUrl);
                 channel = factory.CreateChannel();
 
                 if (pluginContext.MessageName == "Delete")
                 {
                     tracingService.Trace("ChatBox Operation Delete: Initializing OperationId.", new object[] { });
                     // On Delete target is null; the id must come from targetId.
-                    OperationId operationId = Authentication.CreateOperation(authToken, pluginContext.OrganizationId, pluginContext.OrganizationName, targetId.Id.ToString());
+                    OperationId operationId = Authentication.CreateOperation(secretWord, pluginContext.OrganizationId, pluginContext.OrganizationName, targetId.Id.ToString());
 
                     returnValue = channel.DeleteChatBox(operationId, targetId.Id);
                 }
@@ -126,7 +126,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
                     }
 
                     tracingService.Trace("Save ChatBox: Initializing OperationId.", new object[] { });
-                    OperationId operationId = Authentication.CreateOperation(authToken, pluginContext.OrganizationId, pluginContext.OrganizationName, target.Id.ToString());
+                    OperationId operationId = Authentication.CreateOperation(secretWord, pluginContext.OrganizationId, pluginContext.OrganizationName, target.Id.ToString());
 
                     returnValue = channel.SaveChatBox(operationId, target.Id, chatBoxHtml, pluginContext.UserId.ToString());
                 }

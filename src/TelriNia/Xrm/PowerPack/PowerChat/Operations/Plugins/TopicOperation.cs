@@ -138,8 +138,8 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Operations.Plugins
 			{
 				// Serializes with the runtime type, so a derived object keeps its extra data
 				// members.
-				DataContractJsonSerializer newtonsoft = new DataContractJsonSerializer(obj.GetType());
-				newtonsoft.WriteObject(ms, obj);
+				DataContractJsonSerializer serializer = new DataContractJsonSerializer(obj.GetType());
+				serializer.WriteObject(ms, obj);
 				ms.Position = 0;
 
 				using (StreamReader reader = new StreamReader(ms))

@@ -234,9 +234,9 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                         else
                         {
                             //Save user-specified options
-                            Entity entity_desc = null;
-                            Entity entity_addressUrl = null;
-                            Entity entity_goLive = null;
+                            Entity cloudUrlEntity = null;
+                            Entity browserEntity = null;
+                            Entity secretWordEntity = null;
 
 
                             var entities = CrmConfiguration.RetrieveConfigurationEntities(svc, new[] { CrmConfiguration.CloudUrlName, "Browser", CrmConfiguration.SecretWordName });
@@ -246,20 +246,20 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                                 switch (strName)
                                 {
                                     case CrmConfiguration.CloudUrlName:
-                                        entity_desc = configEntity;
+                                        cloudUrlEntity = configEntity;
                                         break;
                                     case "Browser":
-                                        entity_addressUrl = configEntity;
+                                        browserEntity = configEntity;
                                         break;
                                     case CrmConfiguration.SecretWordName:
-                                        entity_goLive = configEntity;
+                                        secretWordEntity = configEntity;
                                         break;
                                 }
                             }
 
-                            SaveConfigData(entity_desc, CrmConfiguration.CloudUrlName, configRequest.CloudUrl, svc);
-                            SaveConfigData(entity_goLive, CrmConfiguration.SecretWordName, configRequest.SecretWord, svc);
-                            SaveConfigData(entity_addressUrl, "Browser", boxId, svc);
+                            SaveConfigData(cloudUrlEntity, CrmConfiguration.CloudUrlName, configRequest.CloudUrl, svc);
+                            SaveConfigData(secretWordEntity, CrmConfiguration.SecretWordName, configRequest.SecretWord, svc);
+                            SaveConfigData(browserEntity, "Browser", boxId, svc);
 
                             //Done successfully
                             _Success = true;
@@ -303,8 +303,8 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 }
                 else
                 {
-                    var context = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
-                    var adminService = context.CreateOrganizationService(null);
+                    var serviceFactory = (IOrganizationServiceFactory)pvdr.GetService(typeof(IOrganizationServiceFactory));
+                    var adminService = serviceFactory.CreateOrganizationService(null);
 
                     //Get Lead and Contact Attributes
                     ReturnLeadContactAttributes(adminService);
@@ -336,11 +336,11 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                     if (configRequest.BoxId == null) throw new ArgumentNullException("BoxId");
                     var context = pvdr.GetService(typeof(IPluginExecutionContext)) as IPluginExecutionContext;
 
-                    string wUrl;
+                    string cloudUrl;
                     string secretWord;
-                    if (CrmConfiguration.TryGetServiceConfiguration(svc, out wUrl, out secretWord, out _ErrorMessage))
+                    if (CrmConfiguration.TryGetServiceConfiguration(svc, out cloudUrl, out secretWord, out _ErrorMessage))
                     {
-                        stagingFactory = CrmConfiguration.CreateStagingChannelFactory(wUrl);
+                        stagingFactory = CrmConfiguration.CreateStagingChannelFactory(cloudUrl);
                         stagingService = stagingFactory.CreateChannel();
 
                         var identity = Authentication.CreateOperation(secretWord, context.OrganizationId, context.OrganizationName, "OperationName");
@@ -383,25 +383,25 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
         }
 
         //Save config data
-        private void SaveConfigData(Entity configName, string configKey, string configValue, IOrganizationService svc)
+        private void SaveConfigData(Entity existingEntity, string configKey, string configValue, IOrganizationService svc)
         {
 
             string nameField = CrmConfiguration.NameAttribute;
             string valueField = CrmConfiguration.ValueAttribute;
 
 
-            if (configName == null)
+            if (existingEntity == null)
             {
                 var configEntity = new Entity { LogicalName = CrmConfiguration.ConfigurationEntityName };
                 // Name, Value
                 configEntity.Attributes.Add(new KeyValuePair<string, object>(nameField, configKey));
                 configEntity.Attributes.Add(new KeyValuePair<string, object>(valueField, configValue));
-                var id = svc.Create(configEntity);
+                svc.Create(configEntity);
                 return;
             }
-            if (configName.GetAttributeValue<string>(valueField) != configValue)
+            if (existingEntity.GetAttributeValue<string>(valueField) != configValue)
             {
-                var configEntity = new Entity { Id = configName.Id, LogicalName = CrmConfiguration.ConfigurationEntityName };
+                var configEntity = new Entity { Id = existingEntity.Id, LogicalName = CrmConfiguration.ConfigurationEntityName };
                 configEntity.Attributes.Add(new KeyValuePair<string, object>(valueField, configValue));
                 svc.Update(configEntity);
             }
@@ -413,13 +413,13 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             string leadType = "lead";
             string contactType = "contact";
 
-            var metadataEntity = new MetadataFilterExpression(LogicalOperator.And);
-            metadataEntity.Conditions.Add(new MetadataConditionExpression("LogicalName",
+            var entityFilter = new MetadataFilterExpression(LogicalOperator.And);
+            entityFilter.Conditions.Add(new MetadataConditionExpression("LogicalName",
                 MetadataConditionOperator.In, new[] { leadType, contactType }));
 
             //Lead and Contact Properties
-            var leadProperties = new MetadataPropertiesExpression { AllProperties = false };
-            leadProperties.PropertyNames.AddRange(new[] { "LogicalName", "DisplayName" });
+            var entityProperties = new MetadataPropertiesExpression { AllProperties = false };
+            entityProperties.PropertyNames.AddRange(new[] { "LogicalName", "DisplayName" });
 
             var attrFilter = new MetadataFilterExpression(LogicalOperator.And);
             attrFilter.Conditions.Add(new MetadataConditionExpression("IsValidForForm", MetadataConditionOperator.Equals, true));
@@ -439,8 +439,8 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
             var entityQueryExpression = new EntityQueryExpression()
             {
-                Criteria = metadataEntity,
-                Properties = leadProperties,
+                Criteria = entityFilter,
+                Properties = entityProperties,
                 AttributeQuery = attributeQuery
             };
 
@@ -478,11 +478,11 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
         }
 
         //Return Label
-        private string GetLabel(Label description)
+        private string GetLabel(Label label)
         {
-            if (description != null && description.UserLocalizedLabel != null && description.UserLocalizedLabel.Label != null)
+            if (label != null && label.UserLocalizedLabel != null && label.UserLocalizedLabel.Label != null)
             {
-                return description.UserLocalizedLabel.Label;
+                return label.UserLocalizedLabel.Label;
             }
             return "" ;
         }

@@ -165,15 +165,15 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 if (!updateAssociation)
                 {
 
-                    EntityReference such = new EntityReference("new_such", topicId);
+                    EntityReference topicRef = new EntityReference("new_such", topicId);
 
                     AssociateRequest add = new AssociateRequest()
                     {
                         Target = request.EntityToLink,
-                        RelatedEntities = new EntityReferenceCollection() { such },
+                        RelatedEntities = new EntityReferenceCollection() { topicRef },
                         Relationship = new Relationship("new_such_" + request.EntityToLink.LogicalName)
                     };
-                    AssociateResponse addResults = (AssociateResponse)svc.Execute(add);
+                    svc.Execute(add);
 
                     _topics.Add(topic);
                 }
@@ -242,20 +242,16 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
         private string StripUnallowedChars(string value)
         {
             if (value.Contains('<') || value.Contains('>') || value.Contains('\"')) throw new ArgumentException("Invalid characters in value");
-            var stripped = value.Replace("\\", "\\\\").Replace("\"", "\\\"");
-            return stripped;
+            return value.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         private Guid CreateTopic(string name, string color, IOrganizationService crmSvc)
         {
-            Guid topicId = Guid.Empty;
-
             Entity topic = new Entity("new_such");
             topic["new_name"] = name;
             topic["new_color"] = color.Trim();
-            topicId = crmSvc.Create(topic);
 
-            return topicId;
+            return crmSvc.Create(topic);
         }
 
         private Topic GetExistingTopic(string name, IOrganizationService crmSvc)
@@ -316,13 +312,13 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             Guid associatedTopicId = AssociatedTopicId(topicRef.Id, activityRef, crmSvc);
             if (associatedTopicId != Guid.Empty)
             {
-                DisassociateRequest dissassociate = new Microsoft.Xrm.Sdk.Messages.DisassociateRequest()
+                DisassociateRequest disassociate = new DisassociateRequest()
                 {
                     Target = activityRef,
                     RelatedEntities = new EntityReferenceCollection() { topicRef },
                     Relationship = new Relationship("new_such_" + activityRef.LogicalName)
                 };
-                DisassociateResponse dissassocResult = (DisassociateResponse)crmSvc.Execute(dissassociate);
+                crmSvc.Execute(disassociate);
             }
         }
 
@@ -330,26 +326,26 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
         {
             List<Topic> topics = new List<Topic>();
 
-            QueryExpression queryActivityById = new QueryExpression("new_such");
-            queryActivityById.ColumnSet = new ColumnSet("new_name", "new_suchid", "new_color");
+            QueryExpression queryTopicsByActivity = new QueryExpression("new_such");
+            queryTopicsByActivity.ColumnSet = new ColumnSet("new_name", "new_suchid", "new_color");
 
-            LinkEntity linkToSeenRelationship = new LinkEntity("new_such", "new_such_" + activity.LogicalName, "new_suchid", "new_suchid", JoinOperator.Inner);
+            LinkEntity linkToRelationship = new LinkEntity("new_such", "new_such_" + activity.LogicalName, "new_suchid", "new_suchid", JoinOperator.Inner);
 
             LinkEntity linkToActivity = new LinkEntity("new_such_" + activity.LogicalName, activity.LogicalName, activity.LogicalName + "id", activity.LogicalName + "id", JoinOperator.Inner);
             linkToActivity.LinkCriteria = new FilterExpression();
             linkToActivity.LinkCriteria.AddCondition(activity.LogicalName + "id", ConditionOperator.Equal, activity.Id);
 
-            linkToSeenRelationship.LinkEntities.Add(linkToActivity);
-            queryActivityById.LinkEntities.Add(linkToSeenRelationship);
+            linkToRelationship.LinkEntities.Add(linkToActivity);
+            queryTopicsByActivity.LinkEntities.Add(linkToRelationship);
 
-            EntityCollection results = crmSvc.RetrieveMultiple(queryActivityById);
-            foreach (Entity such in results.Entities)
+            EntityCollection results = crmSvc.RetrieveMultiple(queryTopicsByActivity);
+            foreach (Entity topicRecord in results.Entities)
             {
                 topics.Add(new Topic()
                 {
-                    Id = such.Id,
-                    Name = such.GetAttributeValue<string>("new_name"),
-                    Color = such.GetAttributeValue<string>("new_color")
+                    Id = topicRecord.Id,
+                    Name = topicRecord.GetAttributeValue<string>("new_name"),
+                    Color = topicRecord.GetAttributeValue<string>("new_color")
                 });
             }
 
@@ -375,12 +371,12 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             {
                 foreach (Entity ent in results.Entities)
                 {
-                    Topic such = new Topic();
-                    such.Color = ent.GetAttributeValue<string>("new_color");
-                    such.Id = ent.GetAttributeValue<Guid>("new_suchid");
-                    such.Name = ent.GetAttributeValue<string>("new_name");
+                    Topic topic = new Topic();
+                    topic.Color = ent.GetAttributeValue<string>("new_color");
+                    topic.Id = ent.GetAttributeValue<Guid>("new_suchid");
+                    topic.Name = ent.GetAttributeValue<string>("new_name");
 
-                    _topics.Add(such);
+                    _topics.Add(topic);
                 }
             }
         }

@@ -191,7 +191,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                         }
                         else
                         {
-                            _cId = new Guid?(cIdResult.Data.Value);
+                            _cId = cIdResult.Data.Value;
 
                             _timestamp = DateTime.UtcNow.ToBinary().ToString();
                             _sig = Authentication.HashAgent(apiSecret, _cId.Value, _agent.Id, _timestamp);
@@ -257,22 +257,22 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 if(_regarding == null && chatRequest.LeadId.HasValue)
                     _regarding = RetrieveRecordRequest(Resources.RetrieveTopics_LeadEntityLogicalName, Resources.RetrieveTopics_LeadNameField, Resources.RetrieveTopics_FullNameAttribute, chatRequest.LeadId.Value, service);
 
-                var annotation = new Entity(Resources.Pchat_ActivityLogicalName);
-                annotation["subject"] = chatRequest.WebId;
+                var activity = new Entity(Resources.Pchat_ActivityLogicalName);
+                activity["subject"] = chatRequest.WebId;
 
                 if(chatRequest.BoxId.HasValue)
                 {
-                    annotation["cs_chatstationid"] = new EntityReference(Resources.Pchat_ConfigBox_EntityLogicalName, chatRequest.BoxId.Value);
+                    activity["cs_chatstationid"] = new EntityReference(Resources.Pchat_ConfigBox_EntityLogicalName, chatRequest.BoxId.Value);
                 }
                 if(_regarding != null)
                 {
-                    annotation[Resources.Attribute_RegardingObjectIdLogicalName] = _regarding;
+                    activity[Resources.Attribute_RegardingObjectIdLogicalName] = _regarding;
                 }
 
-                annotation[Resources.Activity_Topics] = chatRequest.Topics;
+                activity[Resources.Activity_Topics] = chatRequest.Topics;
 
-                _recordId = new Guid?(service.Create(annotation));
-                _recordId2 = new Guid?(CreateAnnotation(_recordId.Value, Resources.Activity_LinkType, service));
+                _recordId = service.Create(activity);
+                _recordId2 = CreateAnnotation(_recordId.Value, Resources.Activity_LinkType, service);
                 _success = true;
             }
             else
@@ -293,8 +293,8 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                     throw new ArgumentNullException(Resources.UpdateChatLog_ChatId);
                 }
 
-                var annotation = new Entity(Resources.Pchat_ActivityLogicalName);
-                annotation.Id = chatRequest.ActivityId.Value;
+                var activity = new Entity(Resources.Pchat_ActivityLogicalName);
+                activity.Id = chatRequest.ActivityId.Value;
                 DateTime? startTime = null;
                 DateTime? endTime = null;
                 
@@ -305,7 +305,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                                                 DateTimeStyles.RoundtripKind, 
                                                 out var tmpStartTime))
                     {
-                        annotation["actualstart"] = startTime = tmpStartTime;
+                        activity["actualstart"] = startTime = tmpStartTime;
                     }
                 }
 
@@ -316,32 +316,32 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                                                 DateTimeStyles.RoundtripKind, 
                                                 out var tmpEndTime))
                     {
-                        annotation["actualend"] = endTime = tmpEndTime;
+                        activity["actualend"] = endTime = tmpEndTime;
                     }
                 }
 
                 if(startTime != null && endTime != null)
                 {
                     TimeSpan duration = endTime.Value - startTime.Value;
-                    annotation["actualdurationminutes"] = (int)duration.TotalMinutes;
+                    activity["actualdurationminutes"] = (int)duration.TotalMinutes;
                 }
 
-                annotation[Resources.Attribute_DescriptionLogicalName] = chatRequest.Description;
-                annotation["cs_metadata"] = chatRequest.VisitorInfo;
-                service.Update(annotation);
+                activity[Resources.Attribute_DescriptionLogicalName] = chatRequest.Description;
+                activity["cs_metadata"] = chatRequest.VisitorInfo;
+                service.Update(activity);
 
                 if(chatRequest.AnnotationId == null)
                 {
-                    _recordId2 = new Guid?(CreateAnnotation(annotation.Id, chatRequest.JsonData, service));
+                    _recordId2 = CreateAnnotation(activity.Id, chatRequest.JsonData, service);
                 }
                 else
                 {
-                    var annotation2 = new Entity(Resources.Annotation_EntityLogicalName);
-                    annotation2.Id = chatRequest.AnnotationId.Value;
-                    annotation2[Resources.Attribute_DocumentBodyLogicalName] = Convert.ToBase64String(Encoding.UTF8.GetBytes(chatRequest.JsonData));
+                    var annotation = new Entity(Resources.Annotation_EntityLogicalName);
+                    annotation.Id = chatRequest.AnnotationId.Value;
+                    annotation[Resources.Attribute_DocumentBodyLogicalName] = Convert.ToBase64String(Encoding.UTF8.GetBytes(chatRequest.JsonData));
 
-                    service.Update(annotation2);
-                    _recordId2 = new Guid?(annotation2.Id);
+                    service.Update(annotation);
+                    _recordId2 = annotation.Id;
                 }
 
                 _success = true;
@@ -378,34 +378,34 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 {
                     try
                     {
-                        var annotation = new Entity(chatRequest.LogicalName);
+                        var chatLog = new Entity(chatRequest.LogicalName);
 
                         foreach(var attr in chatRequest.Attributes)
                         {
                             if(attr.Name == Resources.Attribute_SubjectLogicalName)
                             {
-                                annotation[attr.Name] = attr.Value;
+                                chatLog[attr.Name] = attr.Value;
                             }
                             else if(attr.Name == Resources.Attribute_CustomerLogicalName)
                             {
-                                annotation[Resources.Attribute_CustomerIdLogicalName] = new EntityReference(Resources.RetrieveTopics_ContactEntityLogicalName, new Guid(attr.Value));
+                                chatLog[Resources.Attribute_CustomerIdLogicalName] = new EntityReference(Resources.RetrieveTopics_ContactEntityLogicalName, new Guid(attr.Value));
                             }
                             else if(attr.Name == Resources.Attribute_DescriptionLogicalName)
                             {
-                                annotation[attr.Name] = attr.Value;
+                                chatLog[attr.Name] = attr.Value;
                             }
                         }
 
-                        var annotationId = service.Create(annotation);
+                        var chatLogId = service.Create(chatLog);
 
-                        tr.Trace(string.Format(Resources.AnnotationCreate_Trace, annotationId.ToString()));
+                        tr.Trace(string.Format(Resources.AnnotationCreate_Trace, chatLogId));
 
-                        var annotationQuery = new QueryExpression(Resources.ChatLog_EntityLogicalName);
-                        annotationQuery.ColumnSet.AddColumns(Resources.Attribute_IxvotroFileId, Resources.Attribute_SubjectLogicalName, Resources.Attribute_DescriptionLogicalName, Resources.Attribute_CustomerIdLogicalName);
-                        annotationQuery.Criteria = new FilterExpression();
-                        annotationQuery.Criteria.AddCondition(Resources.Attribute_AnnotationId, ConditionOperator.Equal, annotationId);
+                        var chatLogQuery = new QueryExpression(Resources.ChatLog_EntityLogicalName);
+                        chatLogQuery.ColumnSet.AddColumns(Resources.Attribute_IxvotroFileId, Resources.Attribute_SubjectLogicalName, Resources.Attribute_DescriptionLogicalName, Resources.Attribute_CustomerIdLogicalName);
+                        chatLogQuery.Criteria = new FilterExpression();
+                        chatLogQuery.Criteria.AddCondition(Resources.Attribute_AnnotationId, ConditionOperator.Equal, chatLogId);
 
-                        var annotationCollection = service.RetrieveMultiple(annotationQuery);
+                        var chatLogCollection = service.RetrieveMultiple(chatLogQuery);
 
                         var activityQuery = new QueryExpression(Resources.Pchat_ActivityLogicalName);
                         activityQuery.ColumnSet.AddColumns(Resources.Attribute_PchatIxvotroId, Resources.Attribute_RegardingObjectIdLogicalName);
@@ -414,14 +414,14 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
                         var activityCollection = service.RetrieveMultiple(activityQuery);
 
-                        if(annotationCollection != null && annotationCollection.Entities != null && annotationCollection.Entities.Count > 0)
+                        if(chatLogCollection != null && chatLogCollection.Entities != null && chatLogCollection.Entities.Count > 0)
                         {
-                            _regards.recordGuid = annotationId;
-                            _regards.Title = annotationCollection.Entities.FirstOrDefault().GetAttributeValue<string>(Resources.Attribute_SubjectLogicalName);
-                            _regards.CaseNumber = annotationCollection.Entities.FirstOrDefault().GetAttributeValue<string>(Resources.Attribute_IxvotroFileId);
-                            _regards.Description = annotationCollection.Entities.FirstOrDefault().GetAttributeValue<string>(Resources.Attribute_DescriptionLogicalName);
+                            _regards.recordGuid = chatLogId;
+                            _regards.Title = chatLogCollection.Entities.FirstOrDefault().GetAttributeValue<string>(Resources.Attribute_SubjectLogicalName);
+                            _regards.CaseNumber = chatLogCollection.Entities.FirstOrDefault().GetAttributeValue<string>(Resources.Attribute_IxvotroFileId);
+                            _regards.Description = chatLogCollection.Entities.FirstOrDefault().GetAttributeValue<string>(Resources.Attribute_DescriptionLogicalName);
 
-                            _regards.Customer = annotationCollection.Entities.FirstOrDefault().GetAttributeValue<EntityReference>(Resources.Attribute_CustomerIdLogicalName);
+                            _regards.Customer = chatLogCollection.Entities.FirstOrDefault().GetAttributeValue<EntityReference>(Resources.Attribute_CustomerIdLogicalName);
 
 
                             _success = true;
@@ -431,7 +431,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                                 tr.Trace(Resources.CreateChatLogInit_ActivityFound);
                                 var ixvotroId = activityCollection.Entities.FirstOrDefault().GetAttributeValue<string>(Resources.Attribute_PchatIxvotroId);
                                 entityInfoAttributes = ixvotroId + Resources.EntityInfo_TitleSeparator + _regards.Title + Resources.EntityInfo_CaseNumberSeparator + _regards.CaseNumber + Resources.EntityInfo_RecordGuidSeparator + _regards.recordGuid + Resources.EntityInfo_EndSeparator;
-                                tr.Trace(string.Format(Resources.CreateChatLogRequestInfo_Attributes_Trace, entityInfoAttributes.ToString()));
+                                tr.Trace(string.Format(Resources.CreateChatLogRequestInfo_Attributes_Trace, entityInfoAttributes));
                             }
                         }
                         else
@@ -482,15 +482,15 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
                     var entityInfoId = service.Create(entityInfo);
 
-                    var entityResponse = new Entity(Resources.Pchat_ActivityLogicalName);
-                    entityResponse.Id = chatRequest.ActivityId.Value;
-                    entityResponse[Resources.Attribute_RegardingObjectIdLogicalName] = new EntityReference(chatRequest.LogicalName, entityInfoId);
+                    var activity = new Entity(Resources.Pchat_ActivityLogicalName);
+                    activity.Id = chatRequest.ActivityId.Value;
+                    activity[Resources.Attribute_RegardingObjectIdLogicalName] = new EntityReference(chatRequest.LogicalName, entityInfoId);
 
-                    var updateActivityRequest = new UpdateRequest { Target = entityResponse };
+                    var updateActivityRequest = new UpdateRequest { Target = activity };
 
                     var retrieveLinkRequest = new RetrieveRequest();
                         retrieveLinkRequest.ColumnSet = new ColumnSet(Resources.Attribute_RegardingObjectIdLogicalName);
-                        retrieveLinkRequest.Target = new EntityReference(Resources.Pchat_ActivityLogicalName, entityResponse.Id);
+                        retrieveLinkRequest.Target = new EntityReference(Resources.Pchat_ActivityLogicalName, activity.Id);
 
                     var requestCollection = new ExecuteMultipleRequest
                     {
@@ -663,7 +663,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
 
                 var entity = new Entity(Resources.Pchat_ActivityLogicalName);
                 entity.Id = chatRequest.ActivityId.Value;
-                entity[Resources.Attribute_Easychat_RatingLogicalName] = new OptionSetValue((int)chatRequest.RatingCode.Value);
+                entity[Resources.Attribute_Easychat_RatingLogicalName] = new OptionSetValue(chatRequest.RatingCode.Value);
 
                 service.Update(entity);
 
@@ -707,15 +707,13 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             int fromIndex = prefix.Length;
             if (strParams.Length > fromIndex)
             {
-                var addLeadRequest = new {
-                    chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex))
-                };
+                var chatRequest = CrmConfiguration.DeserializeFromJson<ChatRequest>(strParams.Substring(fromIndex));
 
-                if (!addLeadRequest.chatRequest.ActivityId.HasValue)
+                if (!chatRequest.ActivityId.HasValue)
                 {
                     throw new ArgumentNullException(Resources.CreateChatLogInit_ChatId);
                 }
-                if (!addLeadRequest.chatRequest.UserId.HasValue)
+                if (!chatRequest.UserId.HasValue)
                 {
                     throw new ArgumentNullException(Resources.AddLeadToTopic_UserId);
                 }
@@ -730,7 +728,7 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                             new ConditionExpression
                             {
                                 Values = {
-                                    addLeadRequest.chatRequest.ActivityId.Value
+                                    chatRequest.ActivityId.Value
                                 },
                                 AttributeName = Resources.Attribute_ActivityId,
                                 Operator = ConditionOperator.Equal
@@ -746,8 +744,8 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                 if (activity == null) {
                     _success = true;
                 } else {
-                    var topicEntity = new Entity(Resources.Topic_PartyEntityLogicalName);
-                    topicEntity[Resources.Attribute_UserLogicalName] = new EntityReference(Resources.User_EntityLogicalName, addLeadRequest.chatRequest.UserId.Value);
+                    var party = new Entity(Resources.Topic_PartyEntityLogicalName);
+                    party[Resources.Attribute_UserLogicalName] = new EntityReference(Resources.User_EntityLogicalName, chatRequest.UserId.Value);
 
                     var relatedSet = activity.GetAttributeValue<EntityCollection>(Resources.Topic_EntityLogicalName);
 
@@ -756,9 +754,9 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
                         relatedSet = new EntityCollection();
                     }
 
-                    if (relatedSet.Entities.Count == 0 || relatedSet.Entities.FirstOrDefault(t => t.GetAttributeValue<EntityReference>(Resources.Attribute_UserLogicalName)?.Id == addLeadRequest.chatRequest.UserId.Value) == null)
+                    if (relatedSet.Entities.Count == 0 || relatedSet.Entities.FirstOrDefault(t => t.GetAttributeValue<EntityReference>(Resources.Attribute_UserLogicalName)?.Id == chatRequest.UserId.Value) == null)
                     {
-                        relatedSet.Entities.Add(topicEntity);
+                        relatedSet.Entities.Add(party);
 
                         var updateActivity = new Entity(Resources.Pchat_ActivityLogicalName);
                         updateActivity.Id = activity.Id;

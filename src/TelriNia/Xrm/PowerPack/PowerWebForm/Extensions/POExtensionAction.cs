@@ -313,7 +313,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                         if (queryExpression.Query.Contains("attribute"))
                         {
                             XmlDocument xmldoc = new XmlDocument();
-                            xmldoc.LoadXml(queryExpression.Query.ToString());
+                            xmldoc.LoadXml(queryExpression.Query);
                             // GetElementsByTagName also finds nested filters in document order.
                             // Only the first one is used because of the break.
                             XmlNodeList nodelist = xmldoc.DocumentElement.GetElementsByTagName("filter");
@@ -333,7 +333,7 @@ namespace TelriNia.Xrm.PowerPack.PowerWebForm.Extensions
                                             // the raw pattern text.
                                             for (int nodeCount = 0; nodeCount < childNode.ChildNodes.Count; nodeCount++)
                                             {
-                                                filterExpression.AddCondition(new ConditionExpression(childNode.ChildNodes[nodeCount].Attributes["attribute"].Value.ToString(), ConditionOperator.Equal, childNode.ChildNodes[nodeCount].Attributes["value"].Value.ToString()));
+                                                filterExpression.AddCondition(new ConditionExpression(childNode.ChildNodes[nodeCount].Attributes["attribute"].Value, ConditionOperator.Equal, childNode.ChildNodes[nodeCount].Attributes["value"].Value));
                                                 // Conditions is indexed by nodeCount, which stays
                                                 // aligned only because exactly one condition is
                                                 // added per child node.

@@ -136,8 +136,8 @@ namespace TelriNia.Xrm.PowerPack.PowerChat.Plugin.Extensions
             var transport = new HttpsTransportBindingElement
             {
                 KeepAliveEnabled = false,
-                MaxBufferPoolSize = 2147483647,
-                MaxReceivedMessageSize = 2147483647
+                MaxBufferPoolSize = int.MaxValue,
+                MaxReceivedMessageSize = int.MaxValue
             };
 
             var binding = new CustomBinding(transport)
